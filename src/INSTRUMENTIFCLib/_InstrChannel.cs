@@ -6,7 +6,7 @@ namespace INSTRUMENTIFCLib
     /// This is an interop struct, so the field order, the 4-byte packing and the BSTR marshalling
     /// must match the COM type library exactly. Do not reorder, add or remove fields.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 4), TypeIdentifier("50ACE45E-C534-11D3-B8A2-005004D392BA", "INSTRUMENTIFCLib._InstrChannel")]
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     public struct _InstrChannel
     {
         public uint number;

@@ -6,7 +6,7 @@ namespace INSTRUMENTIFCLib
     /// Interop layout: the leading int for the injection count comes before volume and location, in
     /// this order.
     /// </summary>
-    [StructLayout(LayoutKind.Sequential, Pack = 4), TypeIdentifier("50ACE45E-C534-11D3-B8A2-005004D392BA", "INSTRUMENTIFCLib._InstrSampleInjection2")]
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
     public struct _InstrSampleInjection2
     {
         public int injections;

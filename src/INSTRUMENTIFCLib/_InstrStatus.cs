@@ -6,7 +6,6 @@ namespace INSTRUMENTIFCLib
     /// The values are implicit, from NOTFOUND = 0 through UNKNOWN = 9. Inserting or reordering
     /// members changes the values sent over COM.
     /// </summary>
-    [TypeIdentifier("50ACE45E-C534-11D3-B8A2-005004D392BA", "INSTRUMENTIFCLib._InstrStatus")]
     public enum _InstrStatus
     {
         InstrStatus_NOTFOUND,

@@ -5,7 +5,6 @@ namespace INSTRUMENTIFCLib
     /// <summary>
     /// The numeric values cross the COM boundary and must not be renumbered.
     /// </summary>
-    [TypeIdentifier("50ACE45E-C534-11D3-B8A2-005004D392BA", "INSTRUMENTIFCLib._eInstrAlarmLevel")]
     public enum _eInstrAlarmLevel
     {
         InstrAlarm_NoError = 0,

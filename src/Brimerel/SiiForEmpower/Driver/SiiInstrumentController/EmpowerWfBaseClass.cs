@@ -8,7 +8,7 @@ using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerStatus;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments;
 using Brimerel.SiiForEmpower.Driver.SiiRequests;
 using Brimerel.SiiForEmpower.Driver.SiiRequests.EmpowerMessage;
-using Brimerel.SiiForEmpower.Driver.SiiRequests.SiiStates;
+using static Brimerel.SiiForEmpower.Driver.SiiRequests.SiiStates;
 
 namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
 {

@@ -12,7 +12,7 @@ using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflow;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments.AutoSampler;
 using Brimerel.SiiForEmpower.Driver.SiiRequests.EmpowerMessage;
-using Brimerel.SiiForEmpower.Driver.SiiRequests.SiiStates;
+using static Brimerel.SiiForEmpower.Driver.SiiRequests.SiiStates;
 
 namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
 {

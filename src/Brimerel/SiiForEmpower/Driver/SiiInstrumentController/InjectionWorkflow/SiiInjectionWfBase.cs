@@ -17,7 +17,6 @@ using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands;
 using Brimerel.SiiForEmpower.Driver.SiiRequests.EmpowerMessage;
 using log4net;
 using Brimerel.SiiForEmpower.Common.Utils;
-using Brimerel.SiiForEmpower.Driver.Log;
 using INSTRUMENTIFCLib;
 
 namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflow
@@ -167,7 +166,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
                             readyCheckResultItem.Level,
                             readyCheckResultItem.DeviceName,
                             readyCheckResultItem.Message);
-                        var empowerAlarmLevel = readyCheckResultItem.Level > AuditLevel.Warning ? _eInstrAlarmLevel.EInstrAlarmLevelFailure : _eInstrAlarmLevel.EInstrAlarmLevelWarning;
+                        var empowerAlarmLevel = readyCheckResultItem.Level > AuditLevel.Warning ? _eInstrAlarmLevel.InstrAlarm_Fatal : _eInstrAlarmLevel.InstrAlarm_Warning;
                         EmpowerMessagePublisher.RaiseEmpowerMessageEvent(new EmpowerMessageEventArgs(0, empowerAlarmLevel, infoMsg));
                     }
                 }

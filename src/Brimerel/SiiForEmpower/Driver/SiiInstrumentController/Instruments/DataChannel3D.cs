@@ -8,7 +8,7 @@ using log4net;
 using log4net.Core;
 using Brimerel.Chromeleon.Sii.Extensions;
 using Brimerel.Chromeleon.Sii.Interfaces;
-using static Brimerel.SiiForEmpower.Driver.SiiInstrumentController.SiiDetectorModule;
+using static Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments.SiiDetectorModule;
 
 namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments
 {

@@ -51,7 +51,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments.Auto
       var commandStepNodes = timeEvents.Descendants("Item")
                                                 .Where(dsc => (string)dsc.Attribute("type") == "CommandStepNode");
       var injectCommands = GetSpecificCommands(commandStepNodes, ".Inject");
-      string samplingUnitName = null;
+      string samplingUnitName = injectCommands.Select(c => ((string)c.Element("SymbolPath").Attribute("value")).Split('.')[0]).FirstOrDefault();
       return samplingUnitName;
     }
 
