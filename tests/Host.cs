@@ -44,6 +44,48 @@ namespace Brimerel.SiiForEmpower.Tests
             return texts;
         }
 
+        public string Status()
+        {
+            Proxy.GetStatus(out _InstrStatus status, out _);
+            return Program.Short(status);
+        }
+
+        /// <summary>Requests exclusive control and sets up the method, the channels and the run.</summary>
+        public List<_InstrChannel> PrepareRun(string method, float runTimeMin = 2)
+        {
+            Proxy.RequestExclusive("test", out sbyte granted);
+            Assert.Equal(1, granted);
+            Proxy.SetBedLayout(File.ReadAllText(Data("BedLayout.xml")));
+            Proxy.SetupMethod(method, 1, 0, string.Empty);
+            var channels = Program.Channels(Proxy);
+            Proxy.SpecifyChannels((uint)channels.Count, channels.Select(c => new _InstrChannelEnableRange { channel = c.number, dataStart = 0, dataEnd = 2 }).ToArray());
+            Proxy.EnableRun(0, runTimeMin);
+            return channels;
+        }
+
+        public void DrawSample(string location, float volume) =>
+            Proxy.DrawSample(new _InstrSampleInjection { sampleLocation = location, volume = volume }, 0, default);
+
+        /// <summary>Reads the channels' data, as the data system does, until the status is IDLE.</summary>
+        public List<byte>[] ReadDataUntilIdle(int channels, float seconds = 10)
+        {
+            var data = Enumerable.Range(0, channels).Select(_ => new List<byte>()).ToArray();
+            var until = DateTime.UtcNow.AddSeconds(seconds);
+            do
+            {
+                Assert.True(DateTime.UtcNow < until, "no IDLE after the data");
+                System.Threading.Thread.Sleep(100);
+                for (uint channel = 1; channel <= channels; channel++)
+                {
+                    int length = 100000;
+                    var bytes = new byte[length];
+                    Proxy.GetData(channel, ref length, bytes);
+                    data[channel - 1].AddRange(bytes.Take(length));
+                }
+            } while (Status() != "IDLE");
+            return data;
+        }
+
         public void Dispose() => Proxy.Terminate();
     }
 }

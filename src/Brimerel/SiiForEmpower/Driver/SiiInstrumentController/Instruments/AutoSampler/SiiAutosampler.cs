@@ -262,12 +262,12 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments.Auto
       // rejected because of rounding.
       if (minimumInjectionVolume - volume > 0.000001)
       {
-        var message = string.Format(Messages.ErrorMessage_AutoSamplerBelowMinimumVolumeLimit, volume.ToString(doubleFormat), unit, minimumInjectionVolume.ToString(doubleFormat));
+        var message = string.Format(Messages.ErrorMessage_AutoSamplerBelowMinimumVolumeLimit, volume.ToString(doubleFormat), minimumInjectionVolume.ToString(doubleFormat));
         throw new Exception(message);
       }
       if (volume - maximumInjectionVolume > 0.000001)
       {
-        var message = string.Format(Messages.ErrorMessage_AutoSamplerAboveMaximumVolumeLimit, volume.ToString(doubleFormat), unit, maximumInjectionVolume.ToString(doubleFormat));
+        var message = string.Format(Messages.ErrorMessage_AutoSamplerAboveMaximumVolumeLimit, volume.ToString(doubleFormat), maximumInjectionVolume.ToString(doubleFormat));
         throw new Exception(message);
       }
     }
