@@ -41,11 +41,7 @@ internal static class Program
                 if (!Run(words[0], words.Skip(1).ToArray(), line.Substring(words[0].Length).Trim()))
                     Console.WriteLine("Cannot parse: " + line);
             }
-            catch (FormatException)
-            {
-                Console.WriteLine("Cannot parse: " + line);
-            }
-            catch (IndexOutOfRangeException)
+            catch (Exception e) when (e is FormatException || e is OverflowException || e is IndexOutOfRangeException)
             {
                 Console.WriteLine("Cannot parse: " + line);
             }
@@ -123,7 +119,9 @@ internal static class Program
                 Console.WriteLine(length + " bytes: " + Convert.ToHexString(bytes, 0, length));
                 break;
             case "AbortNow":
-                _proxy.AbortNow(Enum.Parse<_InstrStopType>("InstrStop_" + a[0]));
+                if (!Enum.TryParse("InstrStop_" + a[0], out _InstrStopType stop))
+                    return false;
+                _proxy.AbortNow(stop);
                 break;
             case "GetInstrumentUri":
                 Console.WriteLine(_client.GetInstrumentUri());
