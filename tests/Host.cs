@@ -66,6 +66,17 @@ namespace Brimerel.SiiForEmpower.Tests
         public void DrawSample(string location, float volume) =>
             Proxy.DrawSample(new _InstrSampleInjection { sampleLocation = location, volume = volume }, 0, default);
 
+        /// <summary>Draws a sample and triggers the run once it is drawn; returns the statuses seen until RUNNING.</summary>
+        public List<string> DrawAndTrigger()
+        {
+            DrawSample("A:1", 5);
+            var seen = WaitStatus("BUSY");
+            seen.AddRange(WaitStatus("READYTOTRIGGER"));
+            Proxy.TriggerMethod();
+            seen.AddRange(WaitStatus("RUNNING"));
+            return seen;
+        }
+
         /// <summary>Reads the channels' data, as the data system does, until the status is IDLE.</summary>
         public List<byte>[] ReadDataUntilIdle(int channels, float seconds = 10)
         {

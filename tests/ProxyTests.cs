@@ -43,11 +43,7 @@ namespace Brimerel.SiiForEmpower.Tests
         {
             using var host = Connected();
             host.PrepareRun(Host.Method());
-            host.DrawSample("A:1", 5);
-            host.WaitStatus("BUSY");
-            host.WaitStatus("READYTOTRIGGER");
-            host.Proxy.TriggerMethod();
-            host.WaitStatus("RUNNING");
+            host.DrawAndTrigger();
             host.WaitMessages(m => m.Count == 2);
             System.Threading.Thread.Sleep(1500);
             host.Proxy.ReleaseExclusive();
@@ -59,11 +55,7 @@ namespace Brimerel.SiiForEmpower.Tests
         {
             using var host = Connected();
             host.PrepareRun(Host.Method());
-            host.DrawSample("A:1", 5);
-            host.WaitStatus("BUSY");
-            host.WaitStatus("READYTOTRIGGER");
-            host.Proxy.TriggerMethod();
-            host.WaitStatus("RUNNING");
+            host.DrawAndTrigger();
             host.WaitMessages(m => m.Count == 2);
             host.Proxy.AbortNow(_InstrStopType.InstrStop_IMMEDIATE);
             host.WaitStatus("UNKNOWN");

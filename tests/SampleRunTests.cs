@@ -19,11 +19,7 @@ namespace Brimerel.SiiForEmpower.Tests
             _host.Messages();
             Channels = _host.PrepareRun(Host.Method());
             Statuses.AddRange(_host.WaitStatus("READYTOTRIGGER"));
-            _host.DrawSample("A:1", 5);
-            Statuses.AddRange(_host.WaitStatus("BUSY"));
-            Statuses.AddRange(_host.WaitStatus("READYTOTRIGGER"));
-            _host.Proxy.TriggerMethod();
-            Statuses.AddRange(_host.WaitStatus("RUNNING"));
+            Statuses.AddRange(_host.DrawAndTrigger());
             Data = _host.ReadDataUntilIdle(Channels.Count);
             Statuses.Add("IDLE");
             Messages = _host.Messages().Select(m => m.level + ": " + m.text).ToList();
