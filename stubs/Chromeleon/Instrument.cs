@@ -43,20 +43,20 @@ namespace Brimerel.Chromeleon.Sii
 
             public bool TryAddReference(object owner)
             {
-                Interlocked.Increment(ref _references);
+                lock (this)
+                    _references++;
                 return true;
             }
 
             public bool TryRemoveReference(object owner)
             {
-                int current;
-                do
+                lock (this)
                 {
-                    current = Volatile.Read(ref _references);
-                    if (current == 0)
+                    if (_references == 0)
                         return false;
-                } while (Interlocked.CompareExchange(ref _references, current - 1, current) != current);
-                return true;
+                    _references--;
+                    return true;
+                }
             }
         }
     }

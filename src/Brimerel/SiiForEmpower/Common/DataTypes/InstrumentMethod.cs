@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml.Linq;
 using System.Xml.Serialization;
+using Brimerel.SiiForEmpower.Common.Utils;
 
 namespace Brimerel.SiiForEmpower.Common.DataTypes
 {
@@ -32,8 +33,7 @@ namespace Brimerel.SiiForEmpower.Common.DataTypes
         {
             get
             {
-                var stopRun = XElement.Parse(MethodContent).Descendants("Item")
-                    .FirstOrDefault(i => (string)i.Attribute("type") == "StageNode" && (string)i.Attribute("name") == "StopRun");
+                var stopRun = InstrumentMethodUtilities.Stages(XElement.Parse(MethodContent)).FirstOrDefault(s => (string)s.Attribute("name") == "StopRun");
                 return TimeSpan.FromMinutes((double?)stopRun?.Attribute("time") ?? 0);
             }
         }

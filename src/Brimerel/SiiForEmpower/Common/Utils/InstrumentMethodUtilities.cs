@@ -47,7 +47,7 @@ namespace Brimerel.SiiForEmpower.Common.Utils
             return samplingUnitDeviceName == null ? null : new Symbol(samplingUnitDeviceName + ".DriverID");
         }
 
-        private static IEnumerable<XElement> Stages(XElement method)
+        internal static IEnumerable<XElement> Stages(XElement method)
         {
             return method.Descendants("Item").Where(i => (string)i.Attribute("type") == "StageNode");
         }
