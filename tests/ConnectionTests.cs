@@ -1,6 +1,8 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using Brimerel.SiiForEmpower.Common.DataTypes;
+using Brimerel.SiiForEmpower.Driver.SiiInstrumentController;
 using INSTRUMENTIFCLib;
 using Xunit;
 
@@ -30,12 +32,15 @@ namespace Brimerel.SiiForEmpower.Tests
         }
 
         [Fact]
-        public void TerminateReportsTerminated()
+        public void TerminateReportsTerminatedAndDisconnectsTheInstrument()
         {
             var host = new Host("System.xml", true);
             host.WaitStatus("IDLE");
+            var communication = (SiiCommunication)typeof(EmpowerInstrumentProxy).GetField("_siiCommunication", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Proxy);
             host.Proxy.Terminate();
             host.WaitStatus("TERMINATED");
+            communication.GetConnectionStatus(out EConnectionStatus connection, out _);
+            Assert.Equal(EConnectionStatus.Disconnected, connection);
         }
     }
 }

@@ -1,7 +1,10 @@
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
 using Brimerel.Chromeleon.Sii;
+using Brimerel.SiiForEmpower.Driver.SiiInstrumentController;
+using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflow;
 using INSTRUMENTIFCLib;
 using Xunit;
 
@@ -124,6 +127,17 @@ namespace Brimerel.SiiForEmpower.Tests
             host.WaitStatus("RUNNING");
             var data = host.ReadDataUntilIdle(channels.Count);
             Assert.Equal(28 + 121 * 8, data.Single().Count);
+        }
+
+        [Fact]
+        public void OverlappingInstrumentGetsTheOverlappedWorkflow()
+        {
+            using var host = Connected();
+            host.Proxy.RunCommand("EmpowerLink.Overlapping = enabled", false);
+            host.PrepareRun(Host.Method());
+            host.Proxy.SampleQueueChanged(1, new[] { new _InstrSampleInjection2 { sampleLocation = "A:1", volume = 5, injections = 1 } }, 1, 1, 1, 1);
+            var workflow = (EmpowerWfBaseClass)typeof(EmpowerInstrumentProxy).GetField("m_CurrentWorkflow", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(host.Proxy);
+            Assert.IsType<SiiInjectionWfOverlappedInjection>(workflow.InjectWorkflowBase);
         }
 
         [Fact]

@@ -1,9 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using Brimerel.Chromeleon.Sii;
 using Brimerel.Chromeleon.Sii.Interfaces;
 using Brimerel.SiiForEmpower.Common.DataTypes;
+using Brimerel.SiiForEmpower.Driver.Interfaces;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerStatus;
@@ -114,8 +117,8 @@ namespace Brimerel.SiiForEmpower.Tests
             Assert.Equal(to, state.ToString());
         }
 
-        [Fact]
-        public void OverlappedInjectionsFollowTheSampleSet()
+        /// <summary>The simulated system and its autosampler, as RequestExclusive and SetupMethod read it.</summary>
+        private static (ISiiInstrument instrument, SiiAutosampler autosampler) SystemAndAutosampler()
         {
             var instrument = SiiCtrl.GetInstrument(new Uri(Host.Data("System.xml")));
             var autosampler = new SiiAutosampler(Log, true);
@@ -125,28 +128,109 @@ namespace Brimerel.SiiForEmpower.Tests
             var volume = (AutoSamplerGetInjectionVolumeParameterCommand)autosampler.GetInjectionVolumeParameter();
             volume.ExecuteCommand(instrument);
             autosampler.InjectVolumeParameter = volume.InjectionVolumeParameter;
+            return (instrument, autosampler);
+        }
+
+        private static void QueueAndSetup(ISiiInstrument instrument, SiiInjectionWfBase workflow, params (string location, float volume, int injections)[] samples)
+        {
+            var queue = samples.Select(s => new _InstrSampleInjection2 { sampleLocation = s.location, volume = s.volume, injections = s.injections }).Append(new _InstrSampleInjection2 { sampleLocation = "B:9", volume = 1, injections = 1 }).ToArray();
+            new SampleQueueChangedCommand(workflow, queue.Length, queue, samples.Length, queue.Length, samples.Sum(s => s.injections), queue.Length).ExecuteCommand(instrument);
+            new SetupMethodCommand(workflow, MethodContent(), false).ExecuteCommand(instrument);
+        }
+
+        private static void WaitUntil(Func<bool> condition)
+        {
+            for (var until = DateTime.UtcNow.AddSeconds(5); !condition() && DateTime.UtcNow < until;)
+                System.Threading.Thread.Sleep(50);
+        }
+
+        [Fact]
+        public void OverlappedInjectionsFollowTheSampleSet()
+        {
+            var (instrument, autosampler) = SystemAndAutosampler();
             var workflow = new SiiInjectionWfOverlappedInjection(autosampler, new EmpowerStatusPublisher(), new EmpowerMessagePublisher(), new AddCommandPublisher());
-            var method = MethodContent();
             new InitializeForNewWorkflowCommand(workflow, new SiiDetectorModule(new EmpowerStatusPublisher())).ExecuteCommand(instrument);
 
-            void QueueAndSetup(params (string location, float volume, int injections)[] samples)
-            {
-                var queue = samples.Select(s => new _InstrSampleInjection2 { sampleLocation = s.location, volume = s.volume, injections = s.injections }).Append(new _InstrSampleInjection2 { sampleLocation = "B:9", volume = 1, injections = 1 }).ToArray();
-                new SampleQueueChangedCommand(workflow, queue.Length, queue, samples.Length, queue.Length, samples.Sum(s => s.injections), queue.Length).ExecuteCommand(instrument);
-                new SetupMethodCommand(workflow, method, false).ExecuteCommand(instrument);
-            }
+            IEnumerable<string> Injections() => instrument.InjectionControl.Injections.Select(i => i.Position + " " + Math.Round(i.Volume.Value, 9) + " " + i.Volume.Unit + " " + i.Status);
 
-            IEnumerable<string> Injections() => instrument.InjectionControl.Injections.Select(i => i.Position + " " + i.Volume.Value + " " + i.Status);
-
-            QueueAndSetup(("A:1", 5, 2), ("B:3", 10, 1));
-            Assert.Equal(new[] { "A:1 5 Waiting", "A:1 5 Waiting", "B:3 10 Waiting" }, Injections());
+            QueueAndSetup(instrument, workflow, ("A:1", 5, 2), ("B:3", 10, 1));
+            Assert.Equal(new[] { "A:1 0.005 ml Waiting", "A:1 0.005 ml Waiting", "B:3 0.01 ml Waiting" }, Injections());
 
             new StartInjectionCommand(workflow, false).ExecuteCommand(instrument);
-            for (var until = DateTime.UtcNow.AddSeconds(5); instrument.InjectionControl.Injections[0].Status != SiiInjectionStatus.Finished && DateTime.UtcNow < until;)
-                System.Threading.Thread.Sleep(50);
-            QueueAndSetup(("B:4", 20, 1));
-            Assert.Equal(new[] { "A:1 5 Finished", "B:4 20 Waiting" }, Injections());
+            WaitUntil(() => instrument.InjectionControl.Injections[0].Status == SiiInjectionStatus.Finished);
+            QueueAndSetup(instrument, workflow, ("B:4", 20, 1));
+            Assert.Equal(new[] { "A:1 0.005 ml Finished", "B:4 0.02 ml Waiting" }, Injections());
             instrument.Dispose();
+        }
+
+        [Fact]
+        public void DeferredResetToIdleIsCarriedOutOnce()
+        {
+            var (instrument, autosampler) = SystemAndAutosampler();
+            var workflow = new SiiInjectionWfOverlappedInjection(autosampler, new EmpowerStatusPublisher(), new EmpowerMessagePublisher(), new AddCommandPublisher());
+            var initialize = new InitializeForNewWorkflowCommand(workflow, new SiiDetectorModule(new EmpowerStatusPublisher()));
+            initialize.ExecuteCommand(instrument);
+            QueueAndSetup(instrument, workflow, ("A:1", 5, 1));
+            new StartInjectionCommand(workflow, false).ExecuteCommand(instrument);
+            workflow.ResetToIdle();
+            Assert.Equal(InjectionCollectionState.Running, instrument.InjectionControl.InjectionsState);
+            WaitUntil(() => instrument.InjectionControl.InjectionsState == InjectionCollectionState.NotInitialized);
+            Assert.Equal(InjectionCollectionState.NotInitialized, instrument.InjectionControl.InjectionsState);
+
+            initialize.ExecuteCommand(instrument);
+            QueueAndSetup(instrument, workflow, ("A:2", 5, 2));
+            new StartInjectionCommand(workflow, false).ExecuteCommand(instrument);
+            QueueAndSetup(instrument, workflow, ("A:2", 5, 1));
+            WaitUntil(() => instrument.InjectionControl.Injections[0].Status == SiiInjectionStatus.Finished);
+            System.Threading.Thread.Sleep(300);
+            Assert.Equal(InjectionCollectionState.Running, instrument.InjectionControl.InjectionsState);
+            instrument.Dispose();
+        }
+
+        private static SiiInjectionWfSingleInjectionNoLookAhead SingleInjection(ISiiInstrument instrument, SiiAutosampler autosampler)
+        {
+            var workflow = new SiiInjectionWfSingleInjectionNoLookAhead(autosampler, new EmpowerStatusPublisher(), new EmpowerMessagePublisher(), new AddCommandPublisher());
+            new InitializeForNewWorkflowCommand(workflow, new SiiDetectorModule(new EmpowerStatusPublisher())).ExecuteCommand(instrument);
+            new SetupMethodCommand(workflow, MethodContent(), false).ExecuteCommand(instrument);
+            new CreateInjectionCommand(workflow, new _InstrSampleInjection { sampleLocation = "A:1", volume = 5 }).ExecuteCommand(instrument);
+            return workflow;
+        }
+
+        [Theory]
+        [InlineData(true)]
+        [InlineData(false)]
+        public void InjectionVolumeGoesToTheSamplerInMillilitres(bool samplerHasVolumeType)
+        {
+            var (instrument, autosampler) = SystemAndAutosampler();
+            if (!samplerHasVolumeType)
+                autosampler.InjectVolumeParameter = null;
+            var volume = SingleInjection(instrument, autosampler).CurrentInjection.Volume;
+            Assert.Equal((0.005, "ml"), (Math.Round(volume.Value, 9), volume.Unit.ToString()));
+            instrument.Dispose();
+        }
+
+        [Fact]
+        public void InterruptAfterAFailedStartDoesNotWaitForAResult()
+        {
+            var (instrument, autosampler) = SystemAndAutosampler();
+            var workflow = SingleInjection(instrument, autosampler);
+            instrument.InjectionControl.FinalizeInjectionCollection();
+            Assert.Throws<Exception>(() => new StartInjectionCommand(workflow, false).ExecuteCommand(instrument));
+            var interrupted = Task.Run(() => workflow.InjectControl_InjectionStatusChanged(workflow.CurrentInjection, SiiInjectionStatus.Interrupted));
+            Assert.True(interrupted.Wait(2000));
+            instrument.Dispose();
+        }
+
+        [Fact]
+        public void EmptyingTheQueueReleasesACallerWaitingForADroppedCommand()
+        {
+            var communication = new SiiCommunication("test", new EmpowerMessagePublisher(), new EmpowerStatusPublisher());
+            communication.StopThread();
+            var connect = new InitializeAndConnectCommand(null, new Uri(Host.Data("System.xml")), EConnectionStatus.Disconnected, new EmpowerStatusPublisher());
+            var waiting = Task.Run(() => communication.SendCommand(connect));
+            SpinWait.SpinUntil(() => connect.CmdState == CommandState.Pending, 2000);
+            communication.EmptyCommandQueue();
+            Assert.IsType<ClientConnectException>(Assert.Throws<AggregateException>(() => waiting.Wait(2000)).InnerException);
         }
 
         private static string MethodContent() =>

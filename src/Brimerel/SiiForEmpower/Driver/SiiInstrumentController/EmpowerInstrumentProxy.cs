@@ -281,6 +281,14 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
 
             if (_siiCommunication != null)
             {
+                // clean up member variables of state machine, while the command handler and the
+                // worker thread still run the command
+                if (EConnectionStatus.Connected == _siiCommunication.ConnectionStatus)
+                {
+                    SiiInstrumentDisposeCommand instDipose = new SiiInstrumentDisposeCommand();
+                    _addCommandPublisher.RaiseAddCommandEvent(instDipose, true);
+                }
+
                 DebuggingMessagingUtils.LogAndTrace("Start Unsubscribe events", _logger, log4net.Core.Level.Info);
 
                 //unsubscribe from event handlers 
@@ -294,10 +302,6 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
                 _siiCommunication.StopThread();
                 _siiCommunication = null;
             }
-
-            // clean up member variables of state machine
-            SiiInstrumentDisposeCommand instDipose = new SiiInstrumentDisposeCommand();
-            _addCommandPublisher.RaiseAddCommandEvent(instDipose, true);
 
             // decrement reference count
             ScopeManager.TryRemoveReference(this);

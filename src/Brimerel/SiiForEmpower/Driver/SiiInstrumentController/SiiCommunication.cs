@@ -504,7 +504,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         {
             PostCommand(command);
             // Polls every 100 ms with no time limit; it returns only when the worker thread sets
-            // Finished or Failed.
+            // Finished or Failed, or the command is dropped from the queue as Failed.
             while (command.CmdState != CommandState.Finished && command.CmdState != CommandState.Failed)
             {
                 // as long as the command has not completed just sleep here
@@ -553,8 +553,12 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             if (this._commandQueue.Any())
             {
                 DebuggingMessagingUtils.LogAndTrace("ClearCommandQueue", Logger, log4net.Core.Level.Info);
-                // Dropped commands keep their Pending state, so a SendCommand waiting on one of
-                // them keeps waiting.
+                // Dropped commands are marked Failed, so a SendCommand waiting on one of them
+                // returns.
+                foreach (ICommand command in _commandQueue)
+                {
+                    command.CmdState = CommandState.Failed;
+                }
                 _commandQueue.Clear();
             }
         }

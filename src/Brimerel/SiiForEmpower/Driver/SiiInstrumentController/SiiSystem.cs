@@ -35,8 +35,8 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         public override void SetupMethod(InstrumentMethod instrumentMethod,bool doNotRunEvents, out InstrumentMethodPreRequisitesCheck preRequisitesCheck)
         {
             // The workflow is created before the base setup so that it exists for the base call
-            // and for RequestExclusive.
-            PrepareInjectionWorkflow();
+            // and for RequestExclusive; the Overlapping property chooses it here as well.
+            PrepareInjectionWorkflow(IsOverlappingEnabled());
 
             if (doNotRunEvents)
             {

@@ -48,6 +48,10 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
         /// </summary>
         readonly Dictionary<string, string> m_Methods = new Dictionary<string, string>();
         private ISiiInjectionControl m_InjectionControl;
+        /// <summary>
+        /// Held while StartInjection runs, so InterruptEventHandling can wait for its result.
+        /// </summary>
+        private readonly object m_StartInjectionSync = new object();
 
         /// <summary>
         /// Maintained by derived workflows.
@@ -84,7 +88,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
         public SiiInjectionStati SiiInjectionStati { get; private set; }
 
         /// <summary>
-        /// Stays null until StartInjection returns. InterruptEventHandling waits on that.
+        /// Stays null until StartInjection returns, and after a StartInjection that threw.
         /// </summary>
         protected ISiiValidationResult ResultStartInjection { get; set; }
 
@@ -137,20 +141,20 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
         }
 
         /// <summary>
-        /// Waits for the StartInjection result, then decides between Failed and Interrupted. It
-        /// alarms Empower for each warning or worse, and always queues a restart. The wait has no
-        /// timeout, so it blocks until StartInjection stores its result.
+        /// Waits until a StartInjection in progress on another thread has returned, then decides
+        /// between Failed and Interrupted. It alarms Empower for each warning or worse, and always
+        /// queues a restart. On the starting thread itself, or after a StartInjection that threw,
+        /// there is no result and the status is Failed.
         /// </summary>
         protected virtual void InterruptEventHandling(ref SiiInjectionStatus status)
         {
-            while (ResultStartInjection == null)
+            lock (m_StartInjectionSync)
             {
-                Thread.Sleep(10);
             }
             // Failed unless at least one ready-check item reaches Error, in which case it is
             // Interrupted.
             status = SiiInjectionStatus.Failed;
-            if (ResultStartInjection.Items.Any(i => i.Level >= AuditLevel.Error))
+            if (ResultStartInjection != null && ResultStartInjection.Items.Any(i => i.Level >= AuditLevel.Error))
             {
                 status = SiiInjectionStatus.Interrupted;
 
@@ -374,8 +378,11 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
             try
             {
                 // do not call dispose on this one, the result belongs to the CurrentInjection => SII disposes it internally
-                ResultStartInjection = null;
-                ResultStartInjection = SiiInjectionControl.StartInjection(holdInjection);
+                lock (m_StartInjectionSync)
+                {
+                    ResultStartInjection = null;
+                    ResultStartInjection = SiiInjectionControl.StartInjection(holdInjection);
+                }
                 Logger.Info("EndInjection");
             }
             catch (OperationCanceledException ex)
@@ -407,7 +414,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
             if (AutoSampler.InjectVolumeParameter == null)
             {
                 // We are constantly checking the SII Client/Server version compatibility - this version does not support VolumeParameter to be null
-                return new ValueUnitPair(empowerVolumeMicroLitre, Unit.ml);
+                return new ValueUnitPair(empowerVolumeMicroLitre / 1000, Unit.ml);
             }
 
             var siiVolumeUnit = CmSdk.GetUnitConverter().GetUnit(AutoSampler.InjectVolumeParameter.Unit);
@@ -419,16 +426,17 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
             else
             {
                 var milliLitre = AutoSampler.TranslateToCmVolumeAndCheckRange(empowerVolumeMicroLitre);
-                // Rounded to 5 decimals, which is 0.01 µL in ml. For example, 0.0123456 becomes
-                // 0.01235.
+                // Rounded to 5 decimals in the sampler's unit, which is 0.01 µL when that unit is
+                // ml. For example, 0.0123456 becomes 0.01235.
                 volume = double.IsNaN(milliLitre) ? null : new ValueUnitPair(Math.Round(milliLitre, 5), siiVolumeUnit);
             }
 
-            // Only the unit label is replaced and the value is not scaled. For example, 5 in µL
-            // becomes 5 ml.
+            // The value is converted to ml. For example, 5 µL becomes 0.005 ml.
             if (volume != null && volume.Unit != Unit.ml)
             {
-                volume = new ValueUnitPair(volume.Value, Unit.ml);
+                double milliLitreValue;
+                CmSdk.GetUnitConverter().TryConvert(volume.Unit, Unit.ml, volume.Value, out milliLitreValue);
+                volume = new ValueUnitPair(milliLitreValue, Unit.ml);
             }
             return volume;
         }

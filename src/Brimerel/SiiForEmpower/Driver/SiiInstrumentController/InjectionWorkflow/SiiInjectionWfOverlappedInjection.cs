@@ -91,9 +91,10 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
                 SynchronizeSequence();
 
                 // A reset requested while injections were still outstanding was deferred, and is
-                // carried out here once the counters meet.
+                // carried out here once the counters meet, once.
                 if (m_ResetToIdleRequired)
                 {
+                    m_ResetToIdleRequired = false;
                     base.ResetToIdle();
                 }
             }
