@@ -337,15 +337,15 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
                         DequeuAndExecuteCommand();
                     }
 
-                    // This flag is read and cleared without the lock, so a request set during the
-                    // refresh can be lost when the flag is reset.
+                    // This flag is read and cleared without the lock. It is cleared before the
+                    // refresh, so a request set during the refresh is kept for the next cycle.
                     if (this._panelInformationNeedsToBeRefreshed)
                     {
                         // Sleeping outside the lock lets PostCommand, RunCommand and status
                         // queries continue during the pause and the refresh.
                         Thread.Sleep(100);   // Note: this must be outside the lock
-                        RefreshPanelInformation();
                         this._panelInformationNeedsToBeRefreshed = false;
+                        RefreshPanelInformation();
                     }
                     else
                     {

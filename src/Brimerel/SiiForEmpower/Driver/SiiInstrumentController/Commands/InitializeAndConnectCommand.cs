@@ -55,10 +55,8 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands
         private ISiiInstrument ConnectToInstrument()
         {
             var functionName = string.Empty;
-            // The status is set to PerformConnect just before the switch, so only the
-            // PerformConnect branch can run here. The NotConnected branch is never reached from
-            // this method.
-            ConnectionStatus = EConnectionStatus.PerformConnect;
+            // The switch reads the status the command was built with: NotConnected for a first
+            // connect, PerformConnect for a reconnect. Both then continue as PerformConnect.
             _empowerStatusPublisher.RaiseEmpowerStatusEvent(new EmpowerStatusEventArgs(
                 _InstrStatus.InstrStatus_INITIALIZING));
 
@@ -74,6 +72,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands
                     DebuggingMessagingUtils.LogAndTrace(functionName + "Try to Connect", Logger, Level.Info);
                     break;
             }
+            ConnectionStatus = EConnectionStatus.PerformConnect;
 
             DebuggingMessagingUtils.LogAndTrace("Try to Connect to SiiInstrument", Logger, Level.Info);
             // If this throws, the status is still PerformConnect. ExecuteCommand then resets it to

@@ -354,11 +354,12 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
             if (!m_Methods.ContainsKey(instrumentMethodXML))
             {
                 m_CurrentMethodName = string.Format("Method {0}", (m_MethodNumber = m_MethodNumber + 1));
-                m_Methods.Add(instrumentMethodXML, m_CurrentMethodName);
                 using (XmlReader reader = XmlReader.Create(new StringReader(instrumentMethodXML)))
                 {
                     SiiInjectionControl.AddAndCacheMethod(reader, m_CurrentMethodName);
                 }
+                // Cached only once the control has the method, so a failed add is tried again.
+                m_Methods.Add(instrumentMethodXML, m_CurrentMethodName);
             }
             else
             {

@@ -307,9 +307,8 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments
 			}
 			if (logger.IsDebugEnabled)
 			{
-				// First() throws on a package with no data points, but only when debug logging is
-				// enabled.
-				DebuggingMessagingUtils.LogAndTrace(string.Format("2D-Channel = {0} : time = {1} and #DataPonints = {2}", channelsKey, signal.DataPoints.First().X, signal.DataPoints.Count()), logger, Level.Debug);
+				// A package with no data points logs an empty time.
+				DebuggingMessagingUtils.LogAndTrace(string.Format("2D-Channel = {0} : time = {1} and #DataPonints = {2}", channelsKey, signal.DataPoints.FirstOrDefault()?.X, signal.DataPoints.Count()), logger, Level.Debug);
 			}
 			foreach (var point in signal.DataPoints)
 			{ /* Only points that are in the Chromeleon allowed time-frame */
