@@ -138,12 +138,6 @@ namespace Brimerel.SiiForEmpower.Tests
             new SetupMethodCommand(workflow, MethodContent(), false).ExecuteCommand(instrument);
         }
 
-        private static void WaitUntil(Func<bool> condition)
-        {
-            for (var until = DateTime.UtcNow.AddSeconds(5); !condition() && DateTime.UtcNow < until;)
-                System.Threading.Thread.Sleep(50);
-        }
-
         [Fact]
         public void OverlappedInjectionsFollowTheSampleSet()
         {
@@ -157,7 +151,7 @@ namespace Brimerel.SiiForEmpower.Tests
             Assert.Equal(new[] { "A:1 0.005 ml Waiting", "A:1 0.005 ml Waiting", "B:3 0.01 ml Waiting" }, Injections());
 
             new StartInjectionCommand(workflow, false).ExecuteCommand(instrument);
-            WaitUntil(() => instrument.InjectionControl.Injections[0].Status == SiiInjectionStatus.Finished);
+            SpinWait.SpinUntil(() => instrument.InjectionControl.Injections[0].Status == SiiInjectionStatus.Finished, 5000);
             QueueAndSetup(instrument, workflow, ("B:4", 20, 1));
             Assert.Equal(new[] { "A:1 0.005 ml Finished", "B:4 0.02 ml Waiting" }, Injections());
             instrument.Dispose();
@@ -174,15 +168,15 @@ namespace Brimerel.SiiForEmpower.Tests
             new StartInjectionCommand(workflow, false).ExecuteCommand(instrument);
             workflow.ResetToIdle();
             Assert.Equal(InjectionCollectionState.Running, instrument.InjectionControl.InjectionsState);
-            WaitUntil(() => instrument.InjectionControl.InjectionsState == InjectionCollectionState.NotInitialized);
+            SpinWait.SpinUntil(() => instrument.InjectionControl.InjectionsState == InjectionCollectionState.NotInitialized, 5000);
             Assert.Equal(InjectionCollectionState.NotInitialized, instrument.InjectionControl.InjectionsState);
 
             initialize.ExecuteCommand(instrument);
             QueueAndSetup(instrument, workflow, ("A:2", 5, 2));
             new StartInjectionCommand(workflow, false).ExecuteCommand(instrument);
             QueueAndSetup(instrument, workflow, ("A:2", 5, 1));
-            WaitUntil(() => instrument.InjectionControl.Injections[0].Status == SiiInjectionStatus.Finished);
-            System.Threading.Thread.Sleep(300);
+            SpinWait.SpinUntil(() => instrument.InjectionControl.Injections[0].Status == SiiInjectionStatus.Finished, 5000);
+            Thread.Sleep(300);
             Assert.Equal(InjectionCollectionState.Running, instrument.InjectionControl.InjectionsState);
             instrument.Dispose();
         }
