@@ -115,12 +115,12 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         /// <summary>
         /// Queue of messages which might be send to chromeleon server
         /// </summary>
-        private readonly EmpowerMessages _empowerMessageQueue = new global::Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerMessage.EmpowerMessages();
+        private readonly EmpowerMessages _empowerMessageQueue = new EmpowerMessages();
 
         /// <summary>
         /// Queue of current status such as ready, running, injecting, ...
         /// </summary>
-        private readonly global::Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerStatus.EmpowerStatus _empowerStatusQueue = new global::Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerStatus.EmpowerStatus();
+        private readonly EmpowerStatus.EmpowerStatus _empowerStatusQueue = new EmpowerStatus.EmpowerStatus();
 
         /// <summary>
         /// the ChromelonSII button driver instrument object representing the system objects (not this delegate object)
@@ -469,7 +469,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             // This assumes a workflow exists, which RequestExclusive sets up.
             this.CurrentWorkflow.ReleaseExclusive();
 
-            this._currentState = global::Brimerel.SiiForEmpower.Driver.SiiRequests.SiiStates.EStates.Idle;
+            this._currentState = SiiStates.EStates.Idle;
             // The method is cleared, so EnableRun, TriggerMethod, GetChannels and DrawSample need
             // a new SetupMethod after the next exclusive request.
             this.InstrumentMethod = null;
@@ -500,9 +500,9 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
                 {
                     // In these states, a new workflow is created for each setup. Raising IDLE with
                     // true clears the status queue first.
-                    case global::Brimerel.SiiForEmpower.Driver.SiiRequests.SiiStates.EStates.Idle:
-                    case global::Brimerel.SiiForEmpower.Driver.SiiRequests.SiiStates.EStates.SetupMethodButton:
-                    case global::Brimerel.SiiForEmpower.Driver.SiiRequests.SiiStates.EStates.ButtonMonitorBaseLine:
+                    case SiiStates.EStates.Idle:
+                    case SiiStates.EStates.SetupMethodButton:
+                    case SiiStates.EStates.ButtonMonitorBaseLine:
                         this._empowerStatusPublisher.RaiseEmpowerStatusEvent(new EmpowerStatusEventArgs(INSTRUMENTIFCLib._InstrStatus.InstrStatus_IDLE, true));
 
                         if (InternalAutosamplerExists)
@@ -530,7 +530,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
                     // While an injection may happen, the current workflow is kept. The status goes
                     // straight into the queue, bypassing the handler, so the queue is not cleared
                     // and the detector's injection flag is untouched.
-                    case global::Brimerel.SiiForEmpower.Driver.SiiRequests.SiiStates.EStates.InjectionMightHappen:
+                    case SiiStates.EStates.InjectionMightHappen:
                         this._empowerStatusQueue.AddEmpowerStatusToQueue(new EmpowerStatusEventArgs(INSTRUMENTIFCLib._InstrStatus.InstrStatus_IDLE, false, false));
                         if (InternalAutosamplerExists)
                         {

@@ -5,6 +5,7 @@ using Brimerel.SiiForEmpower.Common.Utils;
 using Brimerel.SiiForEmpower.Driver.Interfaces;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerStatus;
+using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflow;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments;
 using Brimerel.SiiForEmpower.Driver.SiiRequests;
 using Brimerel.SiiForEmpower.Driver.SiiRequests.EmpowerMessage;
@@ -28,7 +29,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
 
         protected bool DoNotRunEvents { get; private set; }
         protected ISiiDetectorModule DetectorModule;
-        public Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflow.SiiInjectionWfBase InjectWorkflowBase;
+        public SiiInjectionWfBase InjectWorkflowBase;
         protected AddCommandPublisher AddCommandPublisher;
         protected EmpowerStatusPublisher EmpowerStatusPublisher;
         protected EmpowerMessagePublisher EmpowerMessagePublisher;
@@ -90,7 +91,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             // set to READYTOTRIGGER  
             WaitForWire = waitForWire == 1;
 
-            // Cast to double below to set the StopRun time, e.g. 12.5f gives a stop at 12.5 min.
+            // Used below as the StopRun time, e.g. 12.5f gives a stop at 12.5 min.
             RunTimeMin = runTimeMin;
 
             // StartRun is moved to 0 and StopRun to the run time supplied by the data system, so
@@ -102,7 +103,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
                 instrumentMethod.MethodContent =
                     InstrumentMethodUtilities.ModifyMethodTimeOfStage(instrumentMethod.MethodContent, "StartRun", 0);
                 instrumentMethod.MethodContent =
-                    InstrumentMethodUtilities.ModifyMethodTimeOfStage(instrumentMethod.MethodContent, "StopRun", (double)RunTimeMin);
+                    InstrumentMethodUtilities.ModifyMethodTimeOfStage(instrumentMethod.MethodContent, "StopRun", RunTimeMin);
 
                 Logger.Info("InstrumentMethod modified: Method time of stop run set to Empower supplied time: " + RunTimeMin + "min");
             }

@@ -1,6 +1,7 @@
 using System;
 using INSTRUMENTIFCLib;
 using log4net;
+using Brimerel.Chromeleon.Sii.Interfaces;
 using Brimerel.SiiForEmpower.Common.DataTypes;
 using Brimerel.SiiForEmpower.Common.Utils;
 using Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands;
@@ -60,9 +61,9 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             DebuggingMessagingUtils.LogAndTrace("SiiDetectorModule: AtMethodCondition: Current SiiInjectionStatus = " + currentSiiStatus, Logger, log4net.Core.Level.Debug);
 
             //During Instrument Method start - wait for SII Injection ready, completed or finished
-            if (currentSiiStatus == Brimerel.Chromeleon.Sii.Interfaces.SiiInjectionStatus.Ready
-                || currentSiiStatus == Brimerel.Chromeleon.Sii.Interfaces.SiiInjectionStatus.Completed
-                || currentSiiStatus == Brimerel.Chromeleon.Sii.Interfaces.SiiInjectionStatus.Finished)
+            if (currentSiiStatus == SiiInjectionStatus.Ready
+                || currentSiiStatus == SiiInjectionStatus.Completed
+                || currentSiiStatus == SiiInjectionStatus.Finished)
             {
                 DebuggingMessagingUtils.LogAndTrace("SiiDetectorModule: AtMethodCondition: SiiInjectionStatus = " + currentSiiStatus,
                     Logger, log4net.Core.Level.Info);
@@ -93,7 +94,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             // The difference is checked in both directions, but it only raises a warning here.
             if (Math.Abs(runTimeDiff) > EpsilonRunTimesAreEqual)
             {
-                EmpowerMessageEventArgs emArgs = new EmpowerMessageEventArgs(0U, INSTRUMENTIFCLib._eInstrAlarmLevel.InstrAlarm_Warning, string.Format(Messages.WarningMessage_RunTimeDifferences, empowerRunTimeMin, instrumentMethodRunTimeMin));
+                EmpowerMessageEventArgs emArgs = new EmpowerMessageEventArgs(0U, _eInstrAlarmLevel.InstrAlarm_Warning, string.Format(Messages.WarningMessage_RunTimeDifferences, empowerRunTimeMin, instrumentMethodRunTimeMin));
                 EmpowerMessagePublisher.RaiseEmpowerMessageEvent(emArgs);
             }
         }

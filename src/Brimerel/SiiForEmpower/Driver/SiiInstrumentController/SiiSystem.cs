@@ -118,7 +118,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         {
             if (InjectWorkflowBase == null)
             {
-                InjectWorkflowBase = overlapping ? (SiiInjectionWfBase) new SiiInjectionWfOverlappedInjection(m_Autosampler, EmpowerStatusPublisher,EmpowerMessagePublisher,AddCommandPublisher) : new SiiInjectionWfSingleInjectionNoLookAhead(m_Autosampler, EmpowerStatusPublisher, EmpowerMessagePublisher, AddCommandPublisher);
+                InjectWorkflowBase = overlapping ? new SiiInjectionWfOverlappedInjection(m_Autosampler, EmpowerStatusPublisher,EmpowerMessagePublisher,AddCommandPublisher) : new SiiInjectionWfSingleInjectionNoLookAhead(m_Autosampler, EmpowerStatusPublisher, EmpowerMessagePublisher, AddCommandPublisher);
                 RequestExclusive();
             }
         }

@@ -53,7 +53,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerMessage
             if (this._empowerMessage.Count > QueueEntriesWarningLevel)
             {
                 var warningMessage = $"Empower message queue contains = {this._empowerMessage.Count} stati. Exceeding warning limit of {QueueEntriesWarningLevel}";
-                DebuggingMessagingUtils.LogAndTrace(warningMessage, Logger, log4net.Core.Level.Warn);
+                DebuggingMessagingUtils.LogAndTrace(warningMessage, Logger, Level.Warn);
             }
         }
 
@@ -128,13 +128,13 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerMessage
             {
                 returnValues.Add(empwowerMessage);
                 string logMessage = $"GetAndClearAllEmpowerMessages: Msg= {empwowerMessage.text}";
-                DebuggingMessagingUtils.LogAndTrace(logMessage, Logger, log4net.Core.Level.Info);
+                DebuggingMessagingUtils.LogAndTrace(logMessage, Logger, Level.Info);
             }
 
             if (returnValues.Count > 0)
             {
                 string logMessage = $"GetAndClearAllEmpowerMessages: Number of messages returned = {returnValues.Count}";
-                DebuggingMessagingUtils.LogAndTrace(logMessage, Logger, log4net.Core.Level.Info);
+                DebuggingMessagingUtils.LogAndTrace(logMessage, Logger, Level.Info);
             }
 
             return returnValues.ToArray();

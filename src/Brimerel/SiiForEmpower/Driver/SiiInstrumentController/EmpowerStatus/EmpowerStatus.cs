@@ -24,8 +24,8 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerStatus
         /// The value returned while nothing is queued; it starts at IDLE and then keeps the last
         /// status dequeued.
         /// </summary>
-        private INSTRUMENTIFCLib._InstrStatus _mPolledEmStatus = _InstrStatus.InstrStatus_IDLE;
-        private readonly ConcurrentQueue<INSTRUMENTIFCLib._InstrStatus> _empowerStatii = new ConcurrentQueue<INSTRUMENTIFCLib._InstrStatus>();
+        private _InstrStatus _mPolledEmStatus = _InstrStatus.InstrStatus_IDLE;
+        private readonly ConcurrentQueue<_InstrStatus> _empowerStatii = new ConcurrentQueue<_InstrStatus>();
 
         /// <summary>
         /// Each read with items queued consumes one status, so every queued status is reported

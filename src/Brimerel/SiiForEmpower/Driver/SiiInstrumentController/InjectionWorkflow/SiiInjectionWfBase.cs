@@ -353,7 +353,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
             // caches a new method under a new name.
             if (!m_Methods.ContainsKey(instrumentMethodXML))
             {
-                m_CurrentMethodName = string.Format("Method {0}", (m_MethodNumber = m_MethodNumber + 1));
+                m_CurrentMethodName = string.Format("Method {0}", ++m_MethodNumber);
                 using (XmlReader reader = XmlReader.Create(new StringReader(instrumentMethodXML)))
                 {
                     SiiInjectionControl.AddAndCacheMethod(reader, m_CurrentMethodName);

@@ -130,13 +130,13 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
             }
             catch (OperationCanceledException ex)
             {
-                DebuggingMessagingUtils.LogAndTrace("SetupMethod canceled", SiiInjectionWfBase.Logger, log4net.Core.Level.Warn);
-                DebuggingMessagingUtils.LogAndTrace(ex, SiiInjectionWfBase.Logger, log4net.Core.Level.Warn);
+                DebuggingMessagingUtils.LogAndTrace("SetupMethod canceled", Logger, log4net.Core.Level.Warn);
+                DebuggingMessagingUtils.LogAndTrace(ex, Logger, log4net.Core.Level.Warn);
                 throw;
             }
             catch (Exception ex)
             {
-                DebuggingMessagingUtils.LogAndTrace(ex, SiiInjectionWfBase.Logger, log4net.Core.Level.Error);
+                DebuggingMessagingUtils.LogAndTrace(ex, Logger, log4net.Core.Level.Error);
 
                 // Any other failure marks the injection as discarded and returns to idle before
                 // the error is passed on with the not-started message.
@@ -163,7 +163,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
                 {
                     ISiiInjection siiInjection = CreateSiiInjection(empowerInjection.Volume, empowerInjection.Position, m_CurrentMethodName, m_InjectionType);
                     SiiInjectionControl.Injections.Add(siiInjection);
-                    DebuggingMessagingUtils.LogAndTrace(string.Format("SynchronizeSequence: Added SII injection {0} using IM = {1}, Position = {2}, Volume = {3:N5}", siiInjection.Id, siiInjection.MethodName, siiInjection.Position, siiInjection.Volume.Value), SiiInjectionWfBase.Logger, log4net.Core.Level.Info);
+                    DebuggingMessagingUtils.LogAndTrace(string.Format("SynchronizeSequence: Added SII injection {0} using IM = {1}, Position = {2}, Volume = {3:N5}", siiInjection.Id, siiInjection.MethodName, siiInjection.Position, siiInjection.Volume.Value), Logger, log4net.Core.Level.Info);
                 }
                 else if (collectionIndex < SiiInjectionControl.Injections.Count)
                 {
@@ -199,7 +199,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
             else
             {
                 string message = Messages.ErrorPreparingInjectionRemoved;
-                DebuggingMessagingUtils.LogAndTrace("AttemptRemovalOfInjection: " + message, SiiInjectionWfBase.Logger, log4net.Core.Level.Error);
+                DebuggingMessagingUtils.LogAndTrace("AttemptRemovalOfInjection: " + message, Logger, log4net.Core.Level.Error);
                 throw new Exception(message);
             }
         }
@@ -244,7 +244,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
                     // Replace injection
                     SiiInjectionControl.Injections.RemoveAt(siiIndex);
                     SiiInjectionControl.Injections.Insert(siiIndex, replacementInjection);
-                    DebuggingMessagingUtils.LogAndTrace(string.Format("CheckIfInjectionIsModified: Replaced SII injection {0} with {1} where IM = {2}, Position = {3}, Volume = {4:N5}, was IM = {5}, Position = {6}, Volume = {7:N5}", siiInjection.Id, replacementInjection.Id, replacementInjection.MethodName, replacementInjection.Position, replacementInjection.Volume.Value, siiInjection.MethodName, siiInjection.Position, siiInjection.Volume.Value), SiiInjectionWfBase.Logger, log4net.Core.Level.Info);
+                    DebuggingMessagingUtils.LogAndTrace(string.Format("CheckIfInjectionIsModified: Replaced SII injection {0} with {1} where IM = {2}, Position = {3}, Volume = {4:N5}, was IM = {5}, Position = {6}, Volume = {7:N5}", siiInjection.Id, replacementInjection.Id, replacementInjection.MethodName, replacementInjection.Position, replacementInjection.Volume.Value, siiInjection.MethodName, siiInjection.Position, siiInjection.Volume.Value), Logger, log4net.Core.Level.Info);
                 }
                 else
                 {
@@ -263,7 +263,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
                     {
                         errorMessage = Messages.ErrorPreparingInjectionModified;
                     }
-                    DebuggingMessagingUtils.LogAndTrace("CheckIfInjectionIsModified: " + errorMessage, SiiInjectionWfBase.Logger, log4net.Core.Level.Error);
+                    DebuggingMessagingUtils.LogAndTrace("CheckIfInjectionIsModified: " + errorMessage, Logger, log4net.Core.Level.Error);
                     throw new Exception(errorMessage);
                 }
             }

@@ -292,7 +292,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments
 
 				// Packages wholly outside the range add no header, so the header waits for the
 				// first usable point.
-				if (!(firstSignalEvent is null))
+				if (firstSignalEvent is not null)
 				{
 					var header = Get2DSparseHeader(dataChannels2D[channelsKey].InstrChannel, dataChannels2D[channelsKey].InstrChannelEnableRange, logger);
 

@@ -52,10 +52,10 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments
 			var unitsY = instrChannel.unitsY == null ? string.Empty : instrChannel.unitsY;
 			// The Y step is taken from the first two wavelengths only, so the list is treated as
 			// evenly spaced; a single wavelength gets a step of 1.
-			var yIncr = wavelengths.Count() >= 2 ? Convert.ToSingle((wavelengths[1] - wavelengths[0])) : 1;
+			var yIncr = wavelengths.Count() >= 2 ? wavelengths[1] - wavelengths[0] : 1;
 			// An empty wavelength array throws here, outside the try block.
 			var yFirst = wavelengths[0];
-			var yLast = wavelengths[(wavelengths.Count()) - 1];
+			var yLast = wavelengths[wavelengths.Count() - 1];
 			var unitsZ = instrChannel.unitsZ;
 			// Convert.ToUInt16 throws for more than 65535 wavelengths.
 			var yNumPnts = Convert.ToUInt16(wavelengths.Count());
@@ -108,8 +108,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments
 				{
 					// Each wavelength is written as a 4-byte float, which matches the 4 bytes per
 					// entry in the length.
-					var f = (float)wavelength;
-					AddValueToByteArray(f, ref buffer, ref position);
+					AddValueToByteArray(wavelength, ref buffer, ref position);
 				}
 			}
 			catch (Exception e)

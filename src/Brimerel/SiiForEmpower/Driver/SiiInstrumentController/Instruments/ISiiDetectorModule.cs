@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using INSTRUMENTIFCLib;
 using Brimerel.Chromeleon.Sii.Interfaces;
@@ -35,7 +36,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments
         /// <summary>
         /// Reports the channel count through count.
         /// </summary>
-        void GetChannelsAndCreateChannelStorageObject(InstrumentMethod instrumentMethod, out int count, nint channel);
+        void GetChannelsAndCreateChannelStorageObject(InstrumentMethod instrumentMethod, out int count, IntPtr channels);
 
         /// <summary>
         /// Should call ISignalHandlerv2.SetDataHandlingParameters immediately before or after Instrument.SpecifyChannels or ParameterManager.SetParameter

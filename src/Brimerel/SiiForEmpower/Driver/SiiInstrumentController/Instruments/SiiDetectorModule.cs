@@ -360,14 +360,12 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments
 
 		private static _InstrChannel MapToInstrumentChannel(ChannelMetaData channelSpec, uint iCurrentChannel, ILog logger)
 		{
-			var integrationScale = channelSpec.IntegrationScale;
-
 			var result = new _InstrChannel
 			{
 				bDiscrete = channelSpec.Discrete,
 				description = channelSpec.Description,
 				displayName = channelSpec.DisplayName,
-				integrationScale = integrationScale,
+				integrationScale = channelSpec.IntegrationScale,
 				number = iCurrentChannel,
 				samplingIntervalX = channelSpec.SamplingIntervalX,
 				bXIsRate = channelSpec.XIsRate,

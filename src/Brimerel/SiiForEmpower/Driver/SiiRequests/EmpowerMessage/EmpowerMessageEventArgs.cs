@@ -47,14 +47,12 @@ namespace Brimerel.SiiForEmpower.Driver.SiiRequests.EmpowerMessage
         /// </summary>
         public EmpowerMessageEventArgs(uint errorId, _eInstrAlarmLevel alarmLevel, string sMsg)
         {
-            _InstrErrorInfo instrumentErrorInfo = new _InstrErrorInfo()
+            this.InstrumentErrorInfo = new _InstrErrorInfo()
             {
                 errorId = errorId,
                 level = alarmLevel,
                 text = sMsg
             };
-
-            this.InstrumentErrorInfo = instrumentErrorInfo;
         }
      }
 }
