@@ -34,9 +34,9 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             {
                 ReadyCheckErrorMessages.Add(Messages.ErrorMessage_TandemNotSupported);
             }
-            // Whether the data acquisition is feasible is decided by SiiDetectorModule with the
-            // limit 300000; the message depends on whether spectra fields were requested.
-            if (!SiiDetectorModule.CheckDataAcquisitionIsFeasible(_instrumentMethod.Channels, _instrumentMethod.SpectraFields, 300000))
+            // Whether the data acquisition is feasible is decided by SiiDetectorModule with its
+            // MaximumBytesPerSecond; the message depends on whether spectra fields were requested.
+            if (!SiiDetectorModule.CheckDataAcquisitionIsFeasible(_instrumentMethod.Channels, _instrumentMethod.SpectraFields, SiiDetectorModule.MaximumBytesPerSecond))
             {
                 if (_instrumentMethod.SpectraFields != null && _instrumentMethod.SpectraFields.Count > 0)
                 {

@@ -76,7 +76,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
                 EmpowerStatusPublisher.RaiseEmpowerStatusEvent(new EmpowerStatusEventArgs(_InstrStatus.InstrStatus_TERMINATED, false, false));
             }
             
-            if (runTimeDiff < -0.001)
+            if (runTimeDiff < -EpsilonRunTimesAreEqual)
             {
                 EmpowerMessageEventArgs emArgs = new EmpowerMessageEventArgs(0U, _eInstrAlarmLevel.InstrAlarm_Warning, string.Format(Messages.WarningMessage_RunTimeDifferences, empowerRunTimeMin, instrumentMethodRunTimeMin));
                 EmpowerMessagePublisher.RaiseEmpowerMessageEvent(emArgs);

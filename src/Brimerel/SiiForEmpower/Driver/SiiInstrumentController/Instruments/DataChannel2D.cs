@@ -68,10 +68,8 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments
 				// Two sampling intervals plus a fixed five seconds; e.g. an interval of 0.5 s
 				// gives 2 * 0.5 + 5 = 6 s.
 				var gracePeriodSeconds = 2 * InstrChannel.samplingIntervalX + _minimumGracePeriodSeconds;
-				// TimeSpan ticks are 100 ns, so seconds are multiplied by 10,000,000; 6 s becomes
-				// 60,000,000 ticks.
-				var result = new TimeSpan(Convert.ToInt64(gracePeriodSeconds * 10000000L));
-				return result;
+				// TimeSpan ticks are 100 ns, so 6 s becomes 60,000,000 ticks.
+				return new TimeSpan(Convert.ToInt64(gracePeriodSeconds * TimeSpan.TicksPerSecond));
 			}
 		}
 
