@@ -42,7 +42,7 @@ namespace Brimerel.SiiForEmpower.Driver.Interfaces
 
         void GetData(uint channelNumber, ref int length, byte[] dataBytes);
 
-        void SampleQueueChanged(int count, _InstrSampleInjection2[] injections, int samplesRemainingInSampletSet, int samplesRemainingInQueue, int injectionsRemainingInSampletSet, int injectionsRemainingInQueue);
+        void SampleQueueChanged(int count, _InstrSampleInjection2[] injections, int samplesRemainingInSampleSet, int samplesRemainingInQueue, int injectionsRemainingInSampleSet, int injectionsRemainingInQueue);
 
         void GetBedLayout(out string bedLayoutXML);
 

@@ -285,8 +285,8 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
                 // worker thread still run the command
                 if (EConnectionStatus.Connected == _siiCommunication.ConnectionStatus)
                 {
-                    SiiInstrumentDisposeCommand instDipose = new SiiInstrumentDisposeCommand();
-                    _addCommandPublisher.RaiseAddCommandEvent(instDipose, true);
+                    SiiInstrumentDisposeCommand disposeCommand = new SiiInstrumentDisposeCommand();
+                    _addCommandPublisher.RaiseAddCommandEvent(disposeCommand, true);
                 }
 
                 DebuggingMessagingUtils.LogAndTrace("Start Unsubscribe events", _logger, log4net.Core.Level.Info);
@@ -593,9 +593,9 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
 
             // The available positions are fetched synchronously before validation, because
             // ValidateVialPositions relies on them.
-            var avColumnsPlatesCommand = (AutoSamplerGetAvailablePositionsCommand)_autosampler.GetAvailableVialPositionsCommand(samplingUnitDeviceName);
-            _siiCommunication.SendCommand(avColumnsPlatesCommand);
-            _autosampler.AvailableVialPositions = avColumnsPlatesCommand.VialPositions;
+            var availablePositionsCommand = (AutoSamplerGetAvailablePositionsCommand)_autosampler.GetAvailableVialPositionsCommand(samplingUnitDeviceName);
+            _siiCommunication.SendCommand(availablePositionsCommand);
+            _autosampler.AvailableVialPositions = availablePositionsCommand.VialPositions;
 
             ISymbol driverIdSymbol = InstrumentMethodUtilities.RetrieveSamplingUnitDriverIdSymbolFromInstrumentMethod(instrumentMethodXML);
             // The driver id is read only when the method names a driver id symbol. Otherwise the
@@ -692,17 +692,17 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         /// </summary>
         /// <param name="count">the count</param>
         /// <param name="injections">the injections</param>
-        /// <param name="samplesRemainingInSampletSet">remaining samples in sample set</param>
+        /// <param name="samplesRemainingInSampleSet">remaining samples in sample set</param>
         /// <param name="samplesRemainingInQueue">remaining samples in queue</param>
-        /// <param name="injectionsRemainingInSampletSet">remaining injections in sample set</param>
+        /// <param name="injectionsRemainingInSampleSet">remaining injections in sample set</param>
         /// <param name="injectionsRemainingInQueue">remaining injections in queue</param>
-        public void SampleQueueChanged(int count, INSTRUMENTIFCLib._InstrSampleInjection2[] injections, int samplesRemainingInSampletSet, int samplesRemainingInQueue, int injectionsRemainingInSampletSet, int injectionsRemainingInQueue)
+        public void SampleQueueChanged(int count, INSTRUMENTIFCLib._InstrSampleInjection2[] injections, int samplesRemainingInSampleSet, int samplesRemainingInQueue, int injectionsRemainingInSampleSet, int injectionsRemainingInQueue)
         {
             // Sample queue updates may arrive before any workflow exists and are ignored in that
             // case.
             if (null != CurrentWorkflow)
             {
-                CurrentWorkflow.SampleQueueChanged(count, injections, samplesRemainingInSampletSet, samplesRemainingInQueue, injectionsRemainingInSampletSet, injectionsRemainingInQueue);
+                CurrentWorkflow.SampleQueueChanged(count, injections, samplesRemainingInSampleSet, samplesRemainingInQueue, injectionsRemainingInSampleSet, injectionsRemainingInQueue);
             }
         }
 

@@ -152,8 +152,8 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         public virtual void RequestExclusive()
         {
             // Synchronous, so the workflow and detector are set up before the caller continues.
-            ICommand exclus = new InitializeForNewWorkflowCommand(InjectWorkflowBase, DetectorModule);
-            AddCommandPublisher.RaiseAddCommandEvent(exclus, true);
+            ICommand requestExclusive = new InitializeForNewWorkflowCommand(InjectWorkflowBase, DetectorModule);
+            AddCommandPublisher.RaiseAddCommandEvent(requestExclusive, true);
         }
 
         public virtual void TriggerMethod(string instrumentMethodXML)
@@ -165,9 +165,9 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
 
         public virtual void SampleQueueChanged(int count,
                                                INSTRUMENTIFCLib._InstrSampleInjection2[] samples,
-                                               int samplesRemainingInSampletSet,
+                                               int samplesRemainingInSampleSet,
                                                int samplesRemainingInQueue,
-                                               int injectionsRemainingInSampletSet,
+                                               int injectionsRemainingInSampleSet,
                                                int injectionsRemainingInQueue)
         {
         }

@@ -69,10 +69,10 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
                 KeepRunning = true;
                 // The thread is named after the instrument so log and debugger output can tell
                 // instances apart.
-                this._mWorkerThread = new Thread(CyclicWork) { Name = "SiiComm-" + this._instrumentName };
+                this._workerThread = new Thread(CyclicWork) { Name = "SiiComm-" + this._instrumentName };
                 // The thread starts before the constructor returns, so every field it reads must
                 // already be set above.
-                this._mWorkerThread.Start();
+                this._workerThread.Start();
             }
 
             catch (Exception e)
@@ -334,7 +334,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
                             }
                         }
 
-                        DequeuAndExecuteCommand();
+                        DequeueAndExecuteCommand();
                     }
 
                     // This flag is read and cleared without the lock. It is cleared before the
@@ -401,12 +401,12 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             KeepRunning = false;
             // Waits at most 5 seconds; a command that is still running when the time is up is
             // aborted.
-            this._mWorkerThread.Join(5000); // should be almost right away because we sleep at the end only.
-            if (this._mWorkerThread.ThreadState != System.Threading.ThreadState.Stopped)
+            this._workerThread.Join(5000); // should be almost right away because we sleep at the end only.
+            if (this._workerThread.ThreadState != System.Threading.ThreadState.Stopped)
             {
                 // Abort raises ThreadAbortException in CyclicWork, which logs it and leaves the
                 // loop.
-                this._mWorkerThread.Abort();
+                this._workerThread.Abort();
             }
         }
 
@@ -414,7 +414,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         /// Executes the next available command from the queue
         /// The operation itself is executed within the SiiCommunication - Thread
         /// </summary>
-        private void DequeuAndExecuteCommand()
+        private void DequeueAndExecuteCommand()
         {
             // Above 20 queued commands a warning is logged on every cycle; nothing is dropped.
             if (this._commandQueue.Count > 20)
@@ -660,7 +660,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
 
 
         private readonly SiiAuditTrail _auditTrailMessages;
-        private readonly Thread _mWorkerThread;
+        private readonly Thread _workerThread;
         private readonly EmpowerMessagePublisher _empowerMessagePublisher;
         private readonly EmpowerStatusPublisher _empowerStatusPublisher;
         #endregion

@@ -81,13 +81,13 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         {
             if (!DoNotRunEvents)
             {
-                CompareEmpowerWithIntrumentMethodRuntime(runTimeMin, instrumentMethod.StopTime.TotalMinutes);
+                CompareEmpowerWithInstrumentMethodRuntime(runTimeMin, instrumentMethod.StopTime.TotalMinutes);
             }
 
             return base.EnableRun(waitForWire, runTimeMin, instrumentMethod);
         }
 
-        private void CompareEmpowerWithIntrumentMethodRuntime(float empowerRunTimeMin, double instrumentMethodRunTimeMin)
+        private void CompareEmpowerWithInstrumentMethodRuntime(float empowerRunTimeMin, double instrumentMethodRunTimeMin)
         {
             var runTimeDiff = instrumentMethodRunTimeMin - empowerRunTimeMin;
 

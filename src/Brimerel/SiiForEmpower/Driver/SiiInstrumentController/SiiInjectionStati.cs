@@ -21,7 +21,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         protected const int QueueEntriesWarningLevel = 10;
 
         private readonly EmpowerStatusPublisher _empowerStatusPublisher;
-        private readonly ConcurrentQueue<SiiInjectionStatus> _statiiqueue = new ConcurrentQueue<SiiInjectionStatus>();
+        private readonly ConcurrentQueue<SiiInjectionStatus> _statusQueue = new ConcurrentQueue<SiiInjectionStatus>();
         private SiiInjectionStatus _currentSiiInjectionStatus;
 
         public SiiInjectionStati(EmpowerStatusPublisher empowerStatusPublisher)
@@ -59,34 +59,34 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             {
                 // Reading has a side effect: each get consumes at most one queued status and makes
                 // it current. With an empty queue, the last current status is returned again.
-                if (_statiiqueue.Count > 0)
+                if (_statusQueue.Count > 0)
                 {
                     // When TryDequeue fails, it writes default(SiiInjectionStatus) into the field.
                     // The status is therefore forced back to Idle explicitly.
-                    if (!_statiiqueue.TryDequeue(out _currentSiiInjectionStatus))
+                    if (!_statusQueue.TryDequeue(out _currentSiiInjectionStatus))
                     {
                         CurrentSiiInjectionStatus = SiiInjectionStatus.Idle;
                     }
                 }
-                string Message = $"Get SiiInjectionStatus = {CurrentSiiInjectionStatus}. Number of queued stati remaining = {_statiiqueue.Count}";
-                DebuggingMessagingUtils.LogAndTrace(Message, Logger, Level.Info);
+                string message = $"Get SiiInjectionStatus = {CurrentSiiInjectionStatus}. Number of queued stati remaining = {_statusQueue.Count}";
+                DebuggingMessagingUtils.LogAndTrace(message, Logger, Level.Info);
                 return CurrentSiiInjectionStatus;
             }
             set
             {
-                _statiiqueue.Enqueue(value);
-                string Message = $"Set SiiInjectionStatus = {value}, Number of queued SiiInjectionStati = {_statiiqueue.Count}";
-                DebuggingMessagingUtils.LogAndTrace(Message, Logger, Level.Info);
+                _statusQueue.Enqueue(value);
+                string message = $"Set SiiInjectionStatus = {value}, Number of queued SiiInjectionStati = {_statusQueue.Count}";
+                DebuggingMessagingUtils.LogAndTrace(message, Logger, Level.Info);
 
                 // This calls the getter, which dequeues the oldest queued entry. When a backlog
                 // exists, the status published here can be an earlier one than value, and it also
                 // advances the current status.
                 _empowerStatusPublisher.RaiseEmpowerStatusEvent(MapSiiInjectionStatusOntoEmpowerStatus(SiiInjectionStatus));
 
-                if (_statiiqueue.Count > QueueEntriesWarningLevel)
+                if (_statusQueue.Count > QueueEntriesWarningLevel)
                 {
-                    Message = $"SiiInjectionStatus queue contains = {_statiiqueue.Count} stati. Exceeding warning limit of {QueueEntriesWarningLevel}";
-                    DebuggingMessagingUtils.LogAndTrace(Message, Logger, Level.Warn);
+                    message = $"SiiInjectionStatus queue contains = {_statusQueue.Count} stati. Exceeding warning limit of {QueueEntriesWarningLevel}";
+                    DebuggingMessagingUtils.LogAndTrace(message, Logger, Level.Warn);
                 }
             }
         }

@@ -53,7 +53,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
         {
             if (!DoNotRunEvents)
             {
-                CompareEmpowerWithIntrumentMethodRuntime(runTimeMin, instrumentMethod.StopTime.TotalMinutes);
+                CompareEmpowerWithInstrumentMethodRuntime(runTimeMin, instrumentMethod.StopTime.TotalMinutes);
             }
             string strRun = base.EnableRun(waitForWire,runTimeMin,instrumentMethod);
             
@@ -63,7 +63,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             return strRun;
         }
 
-        private void CompareEmpowerWithIntrumentMethodRuntime(float empowerRunTimeMin, double instrumentMethodRunTimeMin)
+        private void CompareEmpowerWithInstrumentMethodRuntime(float empowerRunTimeMin, double instrumentMethodRunTimeMin)
         {
             var runTimeDiff = (instrumentMethodRunTimeMin - empowerRunTimeMin);
             
@@ -90,17 +90,17 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             AddCommandPublisher.RaiseAddCommandEvent(new StartInjectionCommand(InjectWorkflowBase, false), false);
         }
         
-        public override void SampleQueueChanged(int count, _InstrSampleInjection2[] samples, int samplesRemainingInSampletSet, int samplesRemainingInQueue,
-            int injectionsRemainingInSampletSet, int injectionsRemainingInQueue)
+        public override void SampleQueueChanged(int count, _InstrSampleInjection2[] samples, int samplesRemainingInSampleSet, int samplesRemainingInQueue,
+            int injectionsRemainingInSampleSet, int injectionsRemainingInQueue)
         {
             // The overlapping choice only takes effect if no workflow exists yet;
             // PrepareInjectionWorkflow never replaces an existing one.
             PrepareInjectionWorkflow(IsOverlappingEnabled());
 
-            base.SampleQueueChanged(count, samples, samplesRemainingInSampletSet, samplesRemainingInQueue, injectionsRemainingInSampletSet, injectionsRemainingInQueue);
+            base.SampleQueueChanged(count, samples, samplesRemainingInSampleSet, samplesRemainingInQueue, injectionsRemainingInSampleSet, injectionsRemainingInQueue);
 
             AddCommandPublisher.RaiseAddCommandEvent(new SampleQueueChangedCommand(
-                InjectWorkflowBase, count, samples, samplesRemainingInSampletSet, samplesRemainingInQueue, injectionsRemainingInSampletSet, injectionsRemainingInQueue), false); 
+                InjectWorkflowBase, count, samples, samplesRemainingInSampleSet, samplesRemainingInQueue, injectionsRemainingInSampleSet, injectionsRemainingInQueue), false); 
         }
 
         private bool IsOverlappingEnabled()

@@ -19,12 +19,12 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands
     {
         public EConnectionStatus ConnectionStatus { get; set; }
         public ISiiInstrument CurrentInstrument { get; private set; }
-        private readonly Uri _mInstrumentUri;
+        private readonly Uri _instrumentUri;
         private readonly EmpowerStatusPublisher _empowerStatusPublisher;
 
         public InitializeAndConnectCommand(ISiiInstrument currentInstrument, Uri instrumentUri, EConnectionStatus status, EmpowerStatusPublisher emPub)
         {
-            _mInstrumentUri = instrumentUri;
+            _instrumentUri = instrumentUri;
             _empowerStatusPublisher = emPub;
             ConnectionStatus = status;
             CurrentInstrument = currentInstrument;
@@ -77,7 +77,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands
             DebuggingMessagingUtils.LogAndTrace("Try to Connect to SiiInstrument", Logger, Level.Info);
             // If this throws, the status is still PerformConnect. ExecuteCommand then resets it to
             // NotConnected.
-            var siiInstrument = SiiCtrl.GetInstrument(_mInstrumentUri);
+            var siiInstrument = SiiCtrl.GetInstrument(_instrumentUri);
             ConnectionStatus = EConnectionStatus.IsConnected;
             _empowerStatusPublisher.RaiseEmpowerStatusEvent(new EmpowerStatusEventArgs(_InstrStatus.InstrStatus_IDLE));
             DebuggingMessagingUtils.LogAndTrace(string.Format("{0} + Connected to SiiInstrument = {1}", functionName, siiInstrument.SdkInstrument.ApplicationUri), Logger, Level.Info);

@@ -17,9 +17,9 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands
             _injectionWorkflow = injectionWorkflow;
         }
 
-        public void ExecuteCommand(ISiiInstrument iSiiInstrument)
+        public void ExecuteCommand(ISiiInstrument siiInstrument)
         {
-            _injectionWorkflow.SiiInjectionControl = iSiiInstrument.InjectionControl;
+            _injectionWorkflow.SiiInjectionControl = siiInstrument.InjectionControl;
             _injectionWorkflow.Abort();
         }
     }

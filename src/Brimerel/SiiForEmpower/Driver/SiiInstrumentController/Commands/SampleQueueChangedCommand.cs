@@ -13,9 +13,9 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands
         private readonly SiiInjectionWfBase m_InjectionWorkflow;
         private readonly int m_Count;
         private readonly _InstrSampleInjection2[] m_Samples;
-        private readonly int m_SamplesRemainingInSampletSet;
+        private readonly int m_SamplesRemainingInSampleSet;
         private readonly int m_SamplesRemainingInQueue;
-        private readonly int m_InjectionsRemainingInSampletSet;
+        private readonly int m_InjectionsRemainingInSampleSet;
         private readonly int m_InjectionsRemainingInQueue;
 
         /// <summary>
@@ -25,17 +25,17 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands
         public SampleQueueChangedCommand(SiiInjectionWfBase injectionWorkflow,
                                        int count,
                                        _InstrSampleInjection2[] samples,
-                                       int samplesRemainingInSampletSet,
+                                       int samplesRemainingInSampleSet,
                                        int samplesRemainingInQueue,
-                                       int injectionsRemainingInSampletSet,
+                                       int injectionsRemainingInSampleSet,
                                        int injectionsRemainingInQueue)
         {
             m_InjectionWorkflow = injectionWorkflow;
             m_Count = count;
             m_Samples = samples;
-            m_SamplesRemainingInSampletSet = samplesRemainingInSampletSet;
+            m_SamplesRemainingInSampleSet = samplesRemainingInSampleSet;
             m_SamplesRemainingInQueue = samplesRemainingInQueue;
-            m_InjectionsRemainingInSampletSet = injectionsRemainingInSampletSet;
+            m_InjectionsRemainingInSampleSet = injectionsRemainingInSampleSet;
             m_InjectionsRemainingInQueue = injectionsRemainingInQueue;
         }
 
@@ -44,7 +44,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Commands
             // The injection control must be bound before the workflow handles the change, because
             // the workflow acts through it.
             m_InjectionWorkflow.SiiInjectionControl = siiInstrument.InjectionControl;
-            m_InjectionWorkflow.SampleQueueChanged(m_Count, m_Samples, m_SamplesRemainingInSampletSet, m_SamplesRemainingInQueue, m_InjectionsRemainingInSampletSet, m_InjectionsRemainingInQueue);
+            m_InjectionWorkflow.SampleQueueChanged(m_Count, m_Samples, m_SamplesRemainingInSampleSet, m_SamplesRemainingInQueue, m_InjectionsRemainingInSampleSet, m_InjectionsRemainingInQueue);
         }
     }
 }

@@ -121,13 +121,13 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerMessage
         public _InstrErrorInfo[] GetAndClearAllEmpowerMessages()
         {
             List<_InstrErrorInfo> returnValues = new List<_InstrErrorInfo>();
-            _InstrErrorInfo empwowerMessage;
+            _InstrErrorInfo empowerMessage;
             // Entries added while this loop runs are also returned; the queue is empty only at the
             // moment TryDequeue fails.
-            while (_empowerMessage.TryDequeue(out empwowerMessage))
+            while (_empowerMessage.TryDequeue(out empowerMessage))
             {
-                returnValues.Add(empwowerMessage);
-                string logMessage = $"GetAndClearAllEmpowerMessages: Msg= {empwowerMessage.text}";
+                returnValues.Add(empowerMessage);
+                string logMessage = $"GetAndClearAllEmpowerMessages: Msg= {empowerMessage.text}";
                 DebuggingMessagingUtils.LogAndTrace(logMessage, Logger, Level.Info);
             }
 

@@ -24,7 +24,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerStatus
         /// The value returned while nothing is queued; it starts at IDLE and then keeps the last
         /// status dequeued.
         /// </summary>
-        private _InstrStatus _mPolledEmStatus = _InstrStatus.InstrStatus_IDLE;
+        private _InstrStatus _polledEmStatus = _InstrStatus.InstrStatus_IDLE;
         private readonly ConcurrentQueue<_InstrStatus> _empowerStatii = new ConcurrentQueue<_InstrStatus>();
 
         /// <summary>
@@ -39,19 +39,19 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerStatus
                 {
                     // Count and dequeue are separate steps, so another reader can empty the queue
                     // in between; UNKNOWN is reported in that case.
-                    if (!_empowerStatii.TryDequeue(out _mPolledEmStatus))
+                    if (!_empowerStatii.TryDequeue(out _polledEmStatus))
                     {
-                        _mPolledEmStatus = _InstrStatus.InstrStatus_UNKNOWN; // should not happen!
+                        _polledEmStatus = _InstrStatus.InstrStatus_UNKNOWN; // should not happen!
                     }
                 }
 
                 if (HighSpeedLogger.IsDebugEnabled)
                 {
-                    string message = string.Format("Get EmStatus = {0}. Number of queued stati remaining = {1}", _mPolledEmStatus, _empowerStatii.Count);
+                    string message = string.Format("Get EmStatus = {0}. Number of queued stati remaining = {1}", _polledEmStatus, _empowerStatii.Count);
                     DebuggingMessagingUtils.LogAndTrace(message, HighSpeedLogger, Level.Debug);
                 }
 
-                return _mPolledEmStatus;
+                return _polledEmStatus;
             }
             // Only reachable through AddEmpowerStatusToQueue.
             private set
@@ -128,7 +128,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.EmpowerStatus
             // The finish flags are not reset here.
             while (!_empowerStatii.IsEmpty)
             {
-                _empowerStatii.TryDequeue(out _mPolledEmStatus);
+                _empowerStatii.TryDequeue(out _polledEmStatus);
             }
         }
 

@@ -334,8 +334,8 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
 
 
         public virtual void SampleQueueChanged(int count, _InstrSampleInjection2[] samples,
-            int samplesRemainingInSampletSet,
-            int samplesRemainingInQueue, int injectionsRemainingInSampletSet,
+            int samplesRemainingInSampleSet,
+            int samplesRemainingInQueue, int injectionsRemainingInSampleSet,
             int injectionsRemainingInQueue)
         {
         }
@@ -426,10 +426,10 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
             }
             else
             {
-                var milliLitre = AutoSampler.TranslateToCmVolumeAndCheckRange(empowerVolumeMicroLitre);
+                var samplerVolume = AutoSampler.TranslateToCmVolumeAndCheckRange(empowerVolumeMicroLitre);
                 // Rounded to 5 decimals in the sampler's unit, which is 0.01 µL when that unit is
                 // ml. For example, 0.0123456 becomes 0.01235.
-                volume = double.IsNaN(milliLitre) ? null : new ValueUnitPair(Math.Round(milliLitre, 5), siiVolumeUnit);
+                volume = double.IsNaN(samplerVolume) ? null : new ValueUnitPair(Math.Round(samplerVolume, 5), siiVolumeUnit);
             }
 
             // The value is converted to ml. For example, 5 µL becomes 0.005 ml.

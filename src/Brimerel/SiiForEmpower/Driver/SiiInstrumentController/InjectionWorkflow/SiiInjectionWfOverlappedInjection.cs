@@ -54,10 +54,10 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
         /// Only the samples left in the current sample set are mirrored; later sets in the queue
         /// are ignored here.
         /// </summary>
-        public override void SampleQueueChanged(int count, _InstrSampleInjection2[] samples, int samplesRemainingInSampletSet, int samplesRemainingInQueue, int injectionsRemainingInSampletSet, int injectionsRemainingInQueue)
+        public override void SampleQueueChanged(int count, _InstrSampleInjection2[] samples, int samplesRemainingInSampleSet, int samplesRemainingInQueue, int injectionsRemainingInSampleSet, int injectionsRemainingInQueue)
         {
-            m_Sequence = ConvertToSequence(samples.Take(samplesRemainingInSampletSet));
-            base.SampleQueueChanged(count, samples, samplesRemainingInSampletSet, samplesRemainingInQueue, injectionsRemainingInSampletSet, injectionsRemainingInQueue);
+            m_Sequence = ConvertToSequence(samples.Take(samplesRemainingInSampleSet));
+            base.SampleQueueChanged(count, samples, samplesRemainingInSampleSet, samplesRemainingInQueue, injectionsRemainingInSampleSet, injectionsRemainingInQueue);
         }
 
         /// <summary>

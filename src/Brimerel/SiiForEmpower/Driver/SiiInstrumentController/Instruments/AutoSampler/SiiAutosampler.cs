@@ -49,7 +49,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments.Auto
       // Selects command step items; only those whose SymbolPath value ends with ".Inject" are
       // picked next.
       var commandStepNodes = timeEvents.Descendants("Item")
-                                                .Where(dsc => (string)dsc.Attribute("type") == "CommandStepNode");
+                                                .Where(item => (string)item.Attribute("type") == "CommandStepNode");
       var injectCommands = GetSpecificCommands(commandStepNodes, ".Inject");
       string samplingUnitName = injectCommands.Select(c => ((string)c.Element("SymbolPath").Attribute("value")).Split('.')[0]).FirstOrDefault();
       return samplingUnitName;
@@ -59,8 +59,8 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments.Auto
     {
       // commandName is used as a regex pattern with "$" appended, so the dot in ".Inject" matches
       // any character.
-      return commandStepNodes.Where(dsc2 => dsc2.Elements("SymbolPath")
-                                                     .Where(dsc2a => Regex.IsMatch((string)dsc2a.Attribute("value"), commandName + "$")).Any()
+      return commandStepNodes.Where(node => node.Elements("SymbolPath")
+                                                     .Where(symbolPath => Regex.IsMatch((string)symbolPath.Attribute("value"), commandName + "$")).Any()
                                                       );
     }
 
@@ -210,12 +210,12 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments.Auto
 
             if (cmPosition == null) //cant find plate + Vial (if vial is in format for ex.: "A,3")
             {
-              cmPosition = IsPositionNameWithTrayPrefix(plate, vial);
+              cmPosition = FindPositionWithTrayPrefix(plate, vial);
             }
           }
           else
           {
-            cmPosition = IsPositionNameWithTrayPrefix(plate, vial);
+            cmPosition = FindPositionWithTrayPrefix(plate, vial);
 
             // The single & evaluates both sides; six-character plate names may also match a
             // position that ends in "plate:vial".
@@ -272,7 +272,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.Instruments.Auto
       }
     }
 
-    private string IsPositionNameWithTrayPrefix(string plate, string vial)
+    private string FindPositionWithTrayPrefix(string plate, string vial)
     {
       var vanquishPosition = plate + ':' + vial;
       var cmPosition = AvailableVialPositions
