@@ -419,7 +419,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController
             // Above 20 queued commands a warning is logged on every cycle; nothing is dropped.
             if (this._commandQueue.Count > 20)
             {
-                DebuggingMessagingUtils.LogAndTrace($"Command queue is building up", Logger, log4net.Core.Level.Warn);
+                DebuggingMessagingUtils.LogAndTrace("Command queue is building up", Logger, log4net.Core.Level.Warn);
             }
 
             if (this._commandQueue.Any())
