@@ -91,7 +91,7 @@ namespace Brimerel.SiiForEmpower.Driver.SiiInstrumentController.InjectionWorkflo
                 SynchronizeSequence();
 
                 // A reset requested while injections were still outstanding was deferred, and is
-                // carried out here once the counters meet, once.
+                // carried out here, a single time, once the counters meet.
                 if (m_ResetToIdleRequired)
                 {
                     m_ResetToIdleRequired = false;
